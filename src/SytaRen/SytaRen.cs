@@ -464,7 +464,7 @@ namespace EvtaRen {
                       tc = "<td class=AECRcell align=right style='border-bottom:1px solid silver;border-right:1px solid silver;"+_TextStyle+"'>&nbsp;";
                       lit += "<table class=AECRtable border=0 cellpadding=3 cellspacing=0 style='"+_CSSStyle+"'>";
                     }
-                    int bis = 1;
+                    int bis = 0;
                     int von = 1;
                     if (crs && !_Ticker && !metro) {
                       bis = kurse.Length;
