@@ -28,6 +28,7 @@ public sealed class Fixer : IDisposable
     public void Dispose()
     {
         process?.Kill();
+        if (Directory.Exists(Site.Temp)) Directory.Delete(Site.Temp, true);
     }
 }
 
@@ -37,6 +38,7 @@ public class HostCollection : ICollectionFixture<Fixer> { }
 public static class Site
 {
     public static readonly string Root = FindRoot(AppContext.BaseDirectory);
+    public static readonly string Temp = Path.Combine(Path.GetTempPath(), "evtaren-tests");
 
     static string FindRoot(string dir)
     {
@@ -46,7 +48,7 @@ public static class Site
     // A new install of the part, with these saved properties ("Name=Value" lines).
     public static string Copy(string settings)
     {
-        string dir = Path.Combine(Path.GetTempPath(), "evtaren-" + Guid.NewGuid().ToString("N"));
+        string dir = Path.Combine(Temp, Guid.NewGuid().ToString("N"));
         string source = Path.Combine(Root, "stubs", "site");
         foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {
@@ -57,6 +59,13 @@ public static class Site
         Directory.CreateDirectory(Path.Combine(dir, "App_Data"));
         File.WriteAllText(Path.Combine(dir, "App_Data", "rates.txt"), settings);
         return dir;
+    }
+
+    // Replaces a piece of the copy's web.config.
+    public static void Config(string dir, string from, string to)
+    {
+        string path = Path.Combine(dir, "web.config");
+        File.WriteAllText(path, File.ReadAllText(path).Replace(from, to));
     }
 
     // The pages of one host run, one query each.
