@@ -27,13 +27,6 @@ namespace System.Web.UI.WebControls.WebParts
             return Page.Server.MapPath("~/App_Data/" + part.ID + ".txt");
         }
 
-        static IEnumerable Personalizable(WebPart part)
-        {
-            foreach (PropertyDescriptor p in TypeDescriptor.GetProperties(part))
-                if (p.Name == "Title" || p.Attributes[typeof(PersonalizableAttribute)] is PersonalizableAttribute a && a.IsPersonalizable)
-                    yield return p;
-        }
-
         internal void Apply(WebPart part)
         {
             if (!File.Exists(StorePath(part))) return;
@@ -50,7 +43,7 @@ namespace System.Web.UI.WebControls.WebParts
         {
             Directory.CreateDirectory(Path.GetDirectoryName(StorePath(part)));
             using (StreamWriter w = new StreamWriter(StorePath(part)))
-                foreach (PropertyDescriptor p in Personalizable(part))
+                foreach (PropertyDescriptor p in TypeDescriptor.GetProperties(part, new Attribute[] { PersonalizableAttribute.Personalizable }))
                     w.WriteLine(p.Name + "=" + p.Converter.ConvertToInvariantString(p.GetValue(part)));
         }
     }
@@ -59,6 +52,7 @@ namespace System.Web.UI.WebControls.WebParts
     {
         string title = "";
 
+        [Personalizable]
         public string Title
         {
             get { return title; }
