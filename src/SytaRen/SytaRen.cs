@@ -359,7 +359,7 @@ namespace EvtaRen {
             if (System.Web.HttpContext.Current.Request.QueryString["currencies"] != null) currs = System.Web.HttpContext.Current.Request.QueryString["currencies"];
             if (!String.IsNullOrEmpty(currs)) {
                 try {
-                    if (dbg) dmp = dmp+"<li>Symbols="+currs;
+                    if (dbg) dmp = dmp+"<li>Symbols="+System.Web.HttpUtility.HtmlEncode(currs);
                     char[] delimiter = { ';', ',' };
                     string[] listeb = currs.Split(delimiter);
                     string[] teilbilder = currs.Split(delimiter);
@@ -370,6 +370,7 @@ namespace EvtaRen {
                             teilbilder[t] = listeb[t].Substring(zzz + 1);
                             listeb[t] = listeb[t].Substring(0, zzz);
                         }
+                        teilbilder[t] = System.Web.HttpUtility.HtmlEncode(teilbilder[t]);
                     }
                     string url = "http://data.fixer.io/api/latest?access_key="+fixerKey+"&base="+listeb[0]+"&symbols=";
                     string cacheTag = "AECurr"+listeb[0];
@@ -379,7 +380,7 @@ namespace EvtaRen {
                         url+=listeb[t];
                         cacheTag+=listeb[t];
                     }
-                    if (dbg) dmp = dmp+"<li>"+url.Replace(fixerKey, "***")+"<br>CacheTag="+cacheTag;
+                    if (dbg) dmp = dmp+"<li>"+System.Web.HttpUtility.HtmlEncode(url.Replace(fixerKey, "***"))+"<br>CacheTag="+System.Web.HttpUtility.HtmlEncode(cacheTag);
                     string ip = null;
                     try {
                         ip = (string)System.Web.HttpContext.Current.Cache[cacheTag];

@@ -17,6 +17,10 @@ public class PageTests
         string part = Site.Part(Site.Render("Currencies=EUR;GBP\n", "key=test&currencies=USD,EUR"));
 
         Assert.Equal(new[] { "", "USD", "EUR", "1 USD =", "1", "0.926", "1 EUR =", "1.080", "1" }, Site.Cells(part));
+
+        string named = Site.Part(Site.Render("FixerKey=test\nShowFlags=True\n", "currencies=EUR|Euro's;USD&AETrace=1"));
+        Assert.Contains("<img border=0 src='/_layouts/15/images/EvtaRen/Euro&#39;s.gif'> <strong>Euro&#39;s", named);
+        Assert.Contains("<li>Symbols=EUR|Euro&#39;s;USD", named);
     }
 
     [Fact]
