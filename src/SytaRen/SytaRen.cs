@@ -204,17 +204,13 @@ namespace EvtaRen {
             return new EditorPartCollection(editorParts);
         }
         private void LogEvent(string message) {
-            SPSecurity.CodeToRunElevated elevClass = null;
             if (logging) {
-                if (elevClass == null) {
-                    elevClass = new SPSecurity.CodeToRunElevated(
-                    delegate {
-                        System.IO.StreamWriter SW = new System.IO.StreamWriter(layoutsPath + "\\aelog.txt", true);
-                        SW.WriteLine("AECR " + DateTime.Now.ToString() + "|" + this.ID + ":" + message);
-                        SW.Close();
-                    });
-                }
-                SPSecurity.RunWithElevatedPrivileges(elevClass);
+                SPSecurity.RunWithElevatedPrivileges(
+                delegate {
+                    System.IO.StreamWriter SW = new System.IO.StreamWriter(layoutsPath + "\\aelog.txt", true);
+                    SW.WriteLine("AECR " + DateTime.Now.ToString() + "|" + this.ID + ":" + message);
+                    SW.Close();
+                });
             }
         }
         protected override void OnPreRender(EventArgs e) {
