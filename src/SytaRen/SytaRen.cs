@@ -362,9 +362,9 @@ namespace EvtaRen {
                     if (String.IsNullOrEmpty(listeb[0])) listeb[0] = "XXX";
                     for (int t = 0; t <= listeb.Length - 1; t++) {
                         if (listeb[t].Contains("|")) {
-                            int zzz = listeb[t].IndexOf("|");
-                            teilbilder[t] = listeb[t].Substring(zzz + 1);
-                            listeb[t] = listeb[t].Substring(0, zzz);
+                            int pipePos = listeb[t].IndexOf("|");
+                            teilbilder[t] = listeb[t].Substring(pipePos + 1);
+                            listeb[t] = listeb[t].Substring(0, pipePos);
                         }
                         teilbilder[t] = System.Web.HttpUtility.HtmlEncode(teilbilder[t]);
                     }
