@@ -377,17 +377,17 @@ namespace EvtaRen {
                         cacheTag+=listeb[t];
                     }
                     if (dbg) dmp = dmp+"<li>"+System.Web.HttpUtility.HtmlEncode(url.Replace(fixerKey, "***"))+"<br>CacheTag="+System.Web.HttpUtility.HtmlEncode(cacheTag);
-                    string ip = null;
+                    string data = null;
                     try {
-                        ip = (string)System.Web.HttpContext.Current.Cache[cacheTag];
-                        if (ip != null) {
+                        data = (string)System.Web.HttpContext.Current.Cache[cacheTag];
+                        if (data != null) {
                             if (dbg) dmp += "<li>getting data from cache..";
                         }
                     } catch(Exception z) {
                         writer.Write("<br>Cache Fetch Error:"+z.Message);
                     }
                     bool nocache = (this._CacheDuration == 0);
-                    if ((ip==null) || nocache) {
+                    if ((data==null) || nocache) {
                         try {
                             LogEvent("getting data from fixer.io");
                             if (dbg) dmp = dmp+"<li>getting Data..";
@@ -398,10 +398,10 @@ namespace EvtaRen {
                             }
                             System.Net.WebResponse response = req.GetResponse();
                             System.IO.StreamReader sr = new System.IO.StreamReader(response.GetResponseStream());
-                            ip = sr.ReadToEnd();
+                            data = sr.ReadToEnd();
                             sr.Close();
                             response.Close();
-                            if (dbg) dmp = dmp+"<br>"+ip;
+                            if (dbg) dmp = dmp+"<br>"+data;
                         } catch (Exception exx) {
                             writer.Write("<br>Error accessing the Fixer Finance service:"+exx.Message);
                             dmp = dmp+"<br>"+exx.StackTrace;
@@ -410,19 +410,19 @@ namespace EvtaRen {
                         }
                         if (!nocache) {
                             try {
-                                System.Web.HttpContext.Current.Cache.Add(cacheTag, ip, null, DateTime.Now.AddMinutes(_CacheDuration), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
+                                System.Web.HttpContext.Current.Cache.Add(cacheTag, data, null, DateTime.Now.AddMinutes(_CacheDuration), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
                             } catch (Exception xcc) {
                                 writer.Write("<br>Cache Add Error:"+xcc.Message);
                             }
                         }
                     } 
-                    if (dbg) dmp = dmp+"<li>Data="+ip;
-                    int p = ip.IndexOf("\"rates\":{");
+                    if (dbg) dmp = dmp+"<li>Data="+data;
+                    int p = data.IndexOf("\"rates\":{");
                     if (p > 0) {
-                        ip = ip.Substring(p+9).Replace("}}","");
-                        if (dbg) dmp = dmp+"<li>Data="+ip;
+                        data = data.Substring(p+9).Replace("}}","");
+                        if (dbg) dmp = dmp+"<li>Data="+data;
                     }
-                    string[] kurse = ip.Split(',');
+                    string[] kurse = data.Split(',');
                     for (int k = 0; k < kurse.Length; k++) {
                       int p1 = kurse[k].IndexOf(":");
                       if (p1 > 0) {
