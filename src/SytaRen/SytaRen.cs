@@ -496,7 +496,7 @@ namespace EvtaRen {
                         for (int b=0; b<=bis; b++) {
                             if (dbg) dmp=dmp+"<li>Next="+a+","+b;
                             lit += tc;
-                            string fly = "<a href='http://www.bloomberg.com/quote/" + teilbilder[a] + teilbilder[b] + ":CUR' target=_blank title='get details..'>";
+                            string bloombergLink = "<a href='http://www.bloomberg.com/quote/" + teilbilder[a] + teilbilder[b] + ":CUR' target=_blank title='get details..'>";
                             if (a == b) {
                                 lit += _Units;
                             } else if (b == 0) {
@@ -508,7 +508,7 @@ namespace EvtaRen {
                                     tickermsg += "???";
                                 } else {
                                     wert = 1/wert * _Units;
-                                    if (_Bloomberg) lit += fly;
+                                    if (_Bloomberg) lit += bloombergLink;
                                     if (metro) lit += "<div style='"+styl+"'>";
                                     lit += String.Format("{0:N" + (_DecimalPlaces) + "}", wert);
                                     if (_Bloomberg) lit += "</a>";
@@ -521,7 +521,7 @@ namespace EvtaRen {
                             } else if (a == 0) {
                                 if (kurse[b - 1] == "N/A") wert = 0;
                                 else wert = float.Parse(kurse[b - 1], System.Globalization.CultureInfo.InvariantCulture) * _Units;
-                                if (_Bloomberg) lit += fly;
+                                if (_Bloomberg) lit += bloombergLink;
                                 lit += String.Format("{0:N" + (_DecimalPlaces) + "}", wert);
                                 if (_Bloomberg) lit += "</a>";
                             } else {
@@ -534,7 +534,7 @@ namespace EvtaRen {
                                 } else {
                                   if (kurse[b - 1] == "N/A") wert = 0;
                                   else wert = float.Parse(kurse[b - 1], System.Globalization.CultureInfo.InvariantCulture) * _Units / wert;
-                                  if (_Bloomberg) lit += fly;
+                                  if (_Bloomberg) lit += bloombergLink;
                                   lit += String.Format("{0:N" + (_DecimalPlaces) + "}", wert);
                                   if (_Bloomberg) lit += "</a>";
                                 }
