@@ -574,10 +574,9 @@ namespace EvtaRen {
             }
             if (this._Ticker && !String.IsNullOrEmpty(tickermsg)) {
                 int MarqueeHeight = 20;
-                string textstyl = headerColor;
                 string bgc = "";
                 if (!String.IsNullOrEmpty(altRowColor)) bgc = "background-color:" + altRowColor;
-                writer.Write("<MARQUEE DIRECTION=LEFT width=100% height=" + MarqueeHeight + " vspace=3 BEHAVIOR=SCROLL SCROLLAMOUNT=" + tickeramount + " SCROLLDELAY=" + tickerdelay + " style='line-height:" + (MarqueeHeight - 2) + "px; color:" + textstyl + ";" + bgc + "'>" + tickermsg + "</MARQUEE>");
+                writer.Write("<MARQUEE DIRECTION=LEFT width=100% height=" + MarqueeHeight + " vspace=3 BEHAVIOR=SCROLL SCROLLAMOUNT=" + tickeramount + " SCROLLDELAY=" + tickerdelay + " style='line-height:" + (MarqueeHeight - 2) + "px; color:" + headerColor + ";" + bgc + "'>" + tickermsg + "</MARQUEE>");
             } else {
                 if (!String.IsNullOrEmpty(timest)) {
                     if (timest != "1") lit += timest + "&nbsp;";
