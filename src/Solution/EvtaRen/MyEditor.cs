@@ -13,8 +13,6 @@ namespace EvtaRen
 	public class MyEditor : EditorPart
 	{
 
-		#region implementation details
-
 		protected override void RenderContents(HtmlTextWriter writer)
 		{
 			writer.Write("Currency Rates Web Part<br>&nbsp;&copy; 2022 <a href='http://www.vendor.example/sharepoint' title='Example Vendor Sharepoint Homepage'>EXAMPLE VENDOR LTD</a>");
@@ -26,11 +24,6 @@ namespace EvtaRen
 			}
 		}
 
-		#endregion implementation details
-
-
-		#region implementation details - proper 
-
 		public override void SyncChanges()
 		{
 		}
@@ -39,7 +32,6 @@ namespace EvtaRen
 		{
 			return true;
 		}
-		#endregion implementation details - proper
 
 	}
 }
